@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.IO;
 using System.Net.Sockets;
+using System.Threading.Tasks;
 using UnityEngine;
 
 public class TwitchStream : MonoBehaviour
@@ -325,13 +326,16 @@ public class TwitchStream : MonoBehaviour
 
     IEnumerator ReadStream()
     {
+        // StreamReader.Peek waits for data on this runtime, so the next line is read in the background.
+        Task<string> nextLine = reader.ReadLineAsync();
         while (client.Connected)
         {
             connected = true;
-            // A line is read only when data is buffered, and at most one line is read per frame.
-            if (client.Available > 0 || reader.Peek() >= 0)
+            // A line is handled only once it has arrived, and at most one line is handled per frame.
+            if (nextLine.IsCompleted)
             {
-                string inp = reader.ReadLine();
+                string inp = nextLine.Result;
+                nextLine = reader.ReadLineAsync();
                 ProcessLine(inp);
             }
             // Yielding each frame keeps the read loop on Unity's main thread without stalling
