@@ -151,7 +151,7 @@ public class TwitchStream : MonoBehaviour
                     canCommand = false;
                     string response = "";
                     // This skips movies that belong to a series, so the listed ids can have gaps.
-                    for (int i = num; i < player.movies.Count && (responseLengthCount <= (num + 10) && i >= 0); i++)
+                    for (int i = num; i < player.movies.Count && (responseLengthCount <= 10 && i >= 0); i++)
                     {
                         if (player.MovieInSeries(i) == false)
                         {
