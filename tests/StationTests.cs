@@ -23,9 +23,9 @@ public class StationTests : IDisposable
         // Eleven series of two episodes (ids 0 to 21), then fifteen movies (ids 22 to 36).
         for (int i = 0; i < 11; i++)
         {
-            Directory.CreateDirectory("movies/s" + i.ToString("00"));
-            File.WriteAllText("movies/s" + i.ToString("00") + "/e1.mp4", "");
-            File.WriteAllText("movies/s" + i.ToString("00") + "/e2.mp4", "");
+            string series = Directory.CreateDirectory("movies/s" + i.ToString("00")).FullName;
+            File.WriteAllText(series + "/e1.mp4", "");
+            File.WriteAllText(series + "/e2.mp4", "");
         }
         for (int i = 0; i < 15; i++)
         {
