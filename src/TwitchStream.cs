@@ -294,7 +294,7 @@ public class TwitchStream : MonoBehaviour
     {
 
         yield return new WaitForSeconds(5f);
-        if (client.Connected)
+        if (client != null && client.Connected)
         {
             string response = "TV Station Connected to Twitch";
             writer.WriteLine("PRIVMSG #dranotro :" + response);
@@ -335,6 +335,12 @@ public class TwitchStream : MonoBehaviour
             if (nextLine.IsCompleted)
             {
                 string inp = nextLine.Result;
+                if (inp == null)
+                {
+                    // The server closed the connection. Closing the client lets Reconnect see the drop.
+                    client.Close();
+                    yield break;
+                }
                 nextLine = reader.ReadLineAsync();
                 ProcessLine(inp);
             }
@@ -391,16 +397,18 @@ public class TwitchStream : MonoBehaviour
         command -= StopVideo;
         command -= PlayEpisode;
 
-        client.Close();
+        client?.Close();
     }
 
     IEnumerator Reconnect()
     {
         yield return new WaitForSeconds(5f);
-        if (!client.Connected)
+        // The connection is checked every 5 seconds, so one that failed or dropped is made again.
+        while (client != null && client.Connected)
         {
-            StartCoroutine(WaitReadStream());
+            yield return new WaitForSeconds(5f);
         }
+        StartCoroutine(WaitReadStream());
     }
 
     void Update()

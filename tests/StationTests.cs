@@ -14,6 +14,7 @@ public class StationTests : IDisposable
 {
     private static readonly ChatServer chat = new ChatServer(TimeSpan.FromMinutes(5));
     private readonly string folder = Directory.CreateTempSubdirectory().FullName;
+    private readonly TwitchStream station;
     private readonly TVPlayer player;
 
     public StationTests()
@@ -35,7 +36,8 @@ public class StationTests : IDisposable
         {
             chat.received.Clear();
         }
-        player = Program.Scene().player;
+        station = Program.Scene();
+        player = station.player;
         Engine.Frame(0);
         Engine.Frame(5);
         Engine.Frame(5);
@@ -88,12 +90,19 @@ public class StationTests : IDisposable
     }
 
     [Fact]
-    public void LogsInWithAuthFieldsAnnouncesAndAnswersPing()
+    public void LogsInWithAuthFieldsAnnouncesAnswersPingAndLogsInAgainWhenDropped()
     {
         Assert.Equal(new[] { "TV Station Connected to Twitch" }, Replies());
-        Assert.Equal(new[] { "PASS oauth:secret", "NICK tvstation", "USER tvstation 8 *:tvstation", "JOIN #dranotro" }, Received().Take(4));
+        string[] login = { "PASS oauth:secret", "NICK tvstation", "USER tvstation 8 *:tvstation", "JOIN #dranotro" };
+        Assert.Equal(login, Received().Take(4));
         chat.Ping();
         Assert.True(Frames(() => Received().Contains("PONG :tmi.twitch.tv")));
+        int count = Received().Length;
+        chat.Drop();
+        Frames(() => !station.client.Connected);
+        Engine.Frame(5);
+        Engine.Frame(5);
+        Assert.True(Frames(() => Received().Skip(count).Take(4).SequenceEqual(login)));
     }
 
     [Fact]

@@ -18,6 +18,7 @@ public class ChatServer
 
     private class Client
     {
+        public TcpClient tcp;
         public StreamWriter writer;
         public string nick;
         public string channel;
@@ -62,6 +63,18 @@ public class ChatServer
         }
     }
 
+    // Drops every connection, as a server that goes away does.
+    public void Drop()
+    {
+        lock (clients)
+        {
+            foreach (Client client in clients)
+            {
+                client.tcp.Client.Shutdown(SocketShutdown.Both);
+            }
+        }
+    }
+
     private void Accept()
     {
         while (true)
@@ -74,7 +87,7 @@ public class ChatServer
     private void Serve(TcpClient tcp)
     {
         StreamReader reader = new StreamReader(tcp.GetStream());
-        Client client = new Client { writer = new StreamWriter(tcp.GetStream()) { NewLine = "\r\n", AutoFlush = true } };
+        Client client = new Client { tcp = tcp, writer = new StreamWriter(tcp.GetStream()) { NewLine = "\r\n", AutoFlush = true } };
         lock (clients)
         {
             clients.Add(client);
